@@ -124,9 +124,7 @@ namespace UnityPrometheusMetrics
                 // Initialize HttpListener
                 _httpListener = new HttpListener();
 
-                // Try both localhost and all interfaces
-                _httpListener.Prefixes.Add($"http://localhost:{port}/");
-                _httpListener.Prefixes.Add($"http://127.0.0.1:{port}/");
+                // Listen on all interfaces, localhost included
                 // The "+" wildcard prefix usually needs elevated rights or a URL reservation on
                 // Windows; if Start throws, the catch below logs the error and _isRunning stays
                 // false.
