@@ -52,6 +52,9 @@ namespace Gpp.Extensions.Steam
             steamPurchase = new GppSteamPurchase();
             // The purchase helper is bound to the Steam user id read at this moment.
             steamPurchase.SetSteamUserId(GetSteamUserId());
+            m_SteamInputDeviceConnected = Steamworks.Callback<SteamInputDeviceConnected_t>.Create(OnSteamInputDeviceConnected);
+            m_SteamInputDeviceDisconnected = Steamworks.Callback<SteamInputDeviceDisconnected_t>.Create(OnSteamInputDeviceDisconnected);
+            m_SteamInputConfigurationLoaded = Steamworks.Callback<SteamInputConfigurationLoaded_t>.Create(OnSteamInputConfigurationLoaded);
         }
 
         public void GetAuthSessionTicket(ResultCallback<string> callback)
