@@ -236,6 +236,7 @@ public class GppSteamTests : IDisposable
     public void Purchase_Errors_ReachTheCallback_AndOnlyOnePurchaseRunsAtATime()
     {
         var steam = Start();
+        Assert.Throws<InvalidOperationException>(() => steam.Purchase("elsewhere", result => { }));
         SteamClientStandIn.LoggedOn = false;
         var failed = Purchase(steam, "gems");
         Assert.Equal(ErrorCode.IapPaymentErrorCode, failed.Error.Code);

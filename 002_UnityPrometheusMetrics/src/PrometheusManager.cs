@@ -145,6 +145,7 @@ namespace UnityPrometheusMetrics
             }
             catch (Exception ex)
             {
+                _httpListener?.Close();
                 Debug.Log($"Failed to start Prometheus server: {ex}");
             }
         }

@@ -19,6 +19,7 @@ namespace Gpp.Extensions.IAP
         private bool isInPurchase;
         private Callback<MicroTxnAuthorizationResponse_t> microTxnResponseCallback;
         private string currencySymbol = string.Empty;
+        private string currencySymbolCurrency;
         private string steamUserId;
         private List<MapperIapProduct> productList = new List<MapperIapProduct>();
 
@@ -89,11 +90,11 @@ namespace Gpp.Extensions.IAP
                 return;
             }
 
-            this.isInPurchase = true;
-
             // itemId must be among the products loaded by GetProducts, because First throws when
             // nothing matches.
             var iapProduct = this.productList.First(x => x.gppProductId == itemId);
+
+            this.isInPurchase = true;
 
             var reservation = new Reservation()
             {
@@ -269,7 +270,7 @@ namespace Gpp.Extensions.IAP
         /// </summary>
         private string GetCurrencySymbol(string currency)
         {
-            if (!string.IsNullOrEmpty(this.currencySymbol))
+            if (!string.IsNullOrEmpty(this.currencySymbol) && this.currencySymbolCurrency == currency)
             {
                 return this.currencySymbol;
             }
@@ -293,6 +294,7 @@ namespace Gpp.Extensions.IAP
                 .Where(ri => ri != null && ri.ISOCurrencySymbol == currency)
                 .Select(ri => ri.CurrencySymbol)
                 .FirstOrDefault();
+            this.currencySymbolCurrency = currency;
 
             return this.currencySymbol;
         }

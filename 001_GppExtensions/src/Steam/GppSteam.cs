@@ -94,7 +94,7 @@ namespace Gpp.Extensions.Steam
                     {
                         GppLog.Log("Failed to get SteamSessionTicket: " + hAuthTicket.ToString());
                         // Disposing unregisters the callback so a later ticket response does not
-                        // fire this handler again; the non-OK branch does not dispose it.
+                        // fire this handler again.
                         ticketCallback.Dispose();
                         
                         callback.TryError(ErrorCode.ErrorGetSteamSessionTicket, hAuthTicket.ToString());
@@ -124,6 +124,7 @@ namespace Gpp.Extensions.Steam
                 }
                 else
                 {
+                    ticketCallback.Dispose();
                     callback.TryError(ErrorCode.ErrorGetFailedToken);
                 }
             });
