@@ -31,17 +31,17 @@ namespace Gpp.Extensions.Steam
             // object of that name if it lacks one.
             if (!SteamManager.Initialized) // 유니티 스팀매니저 컴포넌트가 추가가 안되어 있을때, 컴포넌트를 추가 해준다.(강제로) 
             {
-                var check = GameObject.Find("SteamManager");
+                var steamManagerObject = GameObject.Find("SteamManager");
                 // With no SteamManager object in the scene the constructor logs and stops, leaving
                 // Steam uninitialized for later calls.
-                if (check == null)
+                if (steamManagerObject == null)
                 {
                     GppLog.LogException("SteamManager is null.");
                     return;
                 }
                     
-                if (check.GetComponent<SteamManager>() == null)
-                    check.AddComponent<SteamManager>();
+                if (steamManagerObject.GetComponent<SteamManager>() == null)
+                    steamManagerObject.AddComponent<SteamManager>();
             }
         }
 
@@ -78,11 +78,11 @@ namespace Gpp.Extensions.Steam
             // A fresh 1024-byte buffer per request; it is shrunk to the real ticket length once
             // the response arrives.
             mTicket = new byte[1024];
-            var identifyKey = new SteamNetworkingIdentity();
+            var identity = new SteamNetworkingIdentity();
 
             // https://partner.steamgames.com/doc/api/ISteamUser#GetAuthSessionTicket
             HAuthTicket hAuthTicket = SteamUser.GetAuthSessionTicket(
-                mTicket, 1024, out mPcbTicket, ref identifyKey);
+                mTicket, 1024, out mPcbTicket, ref identity);
 
             // The response is matched only by callback type; the result code is checked first, and
             // hAuthTicket is then checked for Invalid before the buffer is trusted.
@@ -105,22 +105,22 @@ namespace Gpp.Extensions.Steam
                     // first keeps trailing zero bytes out of the hex token.
                     Array.Resize(ref mTicket, (int)mPcbTicket);
 
-                    StringBuilder ihex = new StringBuilder();
+                    StringBuilder ticketHex = new StringBuilder();
                     foreach (byte b in mTicket)
                     {
                         // Two lowercase hex digits per byte, so a 234-byte ticket becomes a
                         // 468-character token.
-                        ihex.AppendFormat("{0:x2}", b);
+                        ticketHex.AppendFormat("{0:x2}", b);
                     }
     
                     //value 만 보내준다.
-                    GppLog.Log($"Steam Auth Session Ticket received ({ihex.Length} chars)");
+                    GppLog.Log($"Steam Auth Session Ticket received ({ticketHex.Length} chars)");
                     // Caching the token makes later calls return it at once without requesting a
                     // new ticket; GetLatestAuthSessionTicket returns null until this point.
-                    token = ihex.ToString();
+                    token = ticketHex.ToString();
                     ticketCallback.Dispose();
                     
-                    callback.TryOk(ihex.ToString());
+                    callback.TryOk(ticketHex.ToString());
                 }
                 else
                 {
@@ -180,9 +180,9 @@ namespace Gpp.Extensions.Steam
             InputHandle_t controllerHandle = SteamInput.GetControllerForGamepadIndex(0);
             Debug.Log($"controllerHandle :: {controllerHandle}");
 
-            ESteamInputType inputType2 = SteamInput.GetInputTypeForHandle(controllerHandle);
-            Debug.Log($"inputType :: {inputType2}");
-            switch (inputType2)
+            ESteamInputType firstGamepadInputType = SteamInput.GetInputTypeForHandle(controllerHandle);
+            Debug.Log($"inputType :: {firstGamepadInputType}");
+            switch (firstGamepadInputType)
             {
                 case ESteamInputType.k_ESteamInputType_Unknown:
                     Debug.Log("k_ESteamInputType_Unknown");
@@ -233,8 +233,7 @@ namespace Gpp.Extensions.Steam
 
         public bool IsSteamDeck()
         {
-            bool deck = SteamUtils.IsSteamRunningOnSteamDeck();
-            return deck;
+            return SteamUtils.IsSteamRunningOnSteamDeck();
         }
 
         #region DLC
@@ -261,8 +260,7 @@ namespace Gpp.Extensions.Steam
             }
             catch (Exception error)
             {
-                var error2 = new Error(ErrorCode.ErrorGetSteamDlcList, error.Message);
-                callback.TryError(error2);
+                callback.TryError(new Error(ErrorCode.ErrorGetSteamDlcList, error.Message));
             }
         }
         #endregion
