@@ -54,9 +54,7 @@ namespace Gpp.Extensions.IAP
                         .Where(product => !string.IsNullOrEmpty(product.currency))
                         .ToList();
 
-                    // This local shadows the field and holds the public view of the cached
-                    // products.
-                    var productList = this.productList
+                    var iapProducts = this.productList
                         .Select(product => new IapProduct(product.gppProductName, product.gppProductId,
                             product.gppProductId, product.price, "",
                             product.currency, product.gppProductId,
@@ -67,7 +65,7 @@ namespace Gpp.Extensions.IAP
                             GppProductId = product.gppProductId
                         }).ToList();
 
-                    callback.TryOk(productList);
+                    callback.TryOk(iapProducts);
                 });
         }
 
