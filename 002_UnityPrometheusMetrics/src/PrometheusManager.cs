@@ -200,10 +200,9 @@ namespace UnityPrometheusMetrics
                     var context = await _httpListener.GetContextAsync();
 
                     // Handle each request asynchronously
-                    var context_local = context; // Capture the context for the async operation
                     // Each request is handed off without being awaited so a slow scrape does not
                     // hold up accepting the next connection.
-                    _ = Task.Run(async () => await ProcessRequestAsync(context_local), cancellationToken);
+                    _ = Task.Run(async () => await ProcessRequestAsync(context), cancellationToken);
                 }
                 catch (ObjectDisposedException)
                 {
